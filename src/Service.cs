@@ -78,17 +78,20 @@ namespace WINetwork
                     // document rather than stopping the run.
                     HWTimeStamps.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?><TimeStamps/>");
                 };
-                // If this throws, the flag stays at 1 and later notifications never run the
-                // update.
-                WINotifyHandler.ProcessHierarchyWorkers(eventXml, HWTimeStamps, TimeStampsXMLPath);
-
-                //Release this lock so that it the next notification can be processed.
-                lock (HierarchyWorkerSync)
+                try
                 {
-                    // The flag is cleared only after this pause, so notifications arriving within
-                    // half a second of a finished run skip the hierarchy update.
-                    Thread.Sleep(500);
-                    Application["HierarchyWorkerFlag"] = 0;
+                    WINotifyHandler.ProcessHierarchyWorkers(eventXml, HWTimeStamps, TimeStampsXMLPath);
+                }
+                finally
+                {
+                    //Release this lock so that it the next notification can be processed.
+                    lock (HierarchyWorkerSync)
+                    {
+                        // The flag is cleared only after this pause, so notifications arriving within
+                        // half a second of a finished run skip the hierarchy update.
+                        Thread.Sleep(500);
+                        Application["HierarchyWorkerFlag"] = 0;
+                    }
                 }
             }
             // Runs for every notification, whether or not this call performed the hierarchy
