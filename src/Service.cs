@@ -37,8 +37,8 @@ namespace WINetwork
             catch (Exception)
             {
                 // Without the network model settings nothing is processed for this notification,
-                // not even the change alert.
-                return;
+                // not even the change alert; the fault goes back to the caller.
+                throw;
             }
 
             WINotifyHandler WINotifyHandler = new
