@@ -77,7 +77,7 @@ namespace WINetwork
                     // A missing or unreadable timestamp file is treated as an empty TimeStamps
                     // document rather than stopping the run.
                     HWTimeStamps.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?><TimeStamps/>");
-                };
+                }
                 try
                 {
                     WINotifyHandler.ProcessHierarchyWorkers(eventXml, HWTimeStamps, TimeStampsXMLPath);
